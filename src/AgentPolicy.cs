@@ -158,10 +158,10 @@ namespace MiraRix
                 values.Add(key, value);
             }
             Guid parsed;
-            // The name is "LorreZa-" (9 characters) plus a 36-character "D"-format GUID, 45
+            // The name is "LorreZa-" (8 characters) plus a 36-character "D"-format GUID, 44
             // characters in all. A zero GUID is rejected.
             Require(values.ContainsKey("MeshName") && values["MeshName"].StartsWith("LorreZa-", StringComparison.Ordinal) &&
-                values["MeshName"].Length == 45 && Guid.TryParseExact(values["MeshName"].Substring(9), "D", out parsed) && parsed != Guid.Empty);
+                values["MeshName"].Length == 44 && Guid.TryParseExact(values["MeshName"].Substring(8), "D", out parsed) && parsed != Guid.Empty);
             // The embedded install flags must match the mode the caller asked for, so a Temporary
             // file never passes as Permanent or the reverse.
             Require(values.ContainsKey("InstallFlags") && values["InstallFlags"] == ((int)mode).ToString(CultureInfo.InvariantCulture));
@@ -272,7 +272,7 @@ namespace MiraRix
             using (SHA256 sha = SHA256.Create())
             {
                 return new ValidatedAgent(Path.GetFullPath(path), BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(),
-                    data.LongLength, mode, values["MeshName"].Substring(9), values["MeshID"]);
+                    data.LongLength, mode, values["MeshName"].Substring(8), values["MeshID"]);
             }
         }
 
