@@ -106,12 +106,12 @@ namespace MiraRix
             {
                 Require(bytes[end - 16 + i] == Trailer[i]);
             }
-            int len = end - 20;
+            int lengthAt = end - 20;
             // The payload length is big-endian, unlike the little-endian header fields. It sits in
             // the 4 bytes just before the 16-byte trailer.
-            uint payloadLength = (uint)bytes[len] << 24 | (uint)bytes[len + 1] << 16 | (uint)bytes[len + 2] << 8 | bytes[len + 3];
-            Require(payloadLength > 0 && payloadLength <= 1048576 && payloadLength <= len);
-            int payloadStart = len - (int)payloadLength;
+            uint payloadLength = (uint)bytes[lengthAt] << 24 | (uint)bytes[lengthAt + 1] << 16 | (uint)bytes[lengthAt + 2] << 8 | bytes[lengthAt + 3];
+            Require(payloadLength > 0 && payloadLength <= 1048576 && payloadLength <= lengthAt);
+            int payloadStart = lengthAt - (int)payloadLength;
             // The settings payload must start after the optional header, so it cannot overlap the
             // parsed headers.
             Require(payloadStart > at + 24 + optional);
@@ -121,7 +121,7 @@ namespace MiraRix
             string text = new UTF8Encoding(false, true).GetString(bytes, payloadStart, (int)payloadLength);
             Require(text.IndexOf('\0') < 0);
             Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            HashSet<string> mandatory = new HashSet<string>(new[] {
+            HashSet<string> allowedKeys = new HashSet<string>(new[] {
                 "MeshName",
                 "MeshType",
                 "MeshID",
@@ -144,7 +144,7 @@ namespace MiraRix
                 Require(key.Length <= 64 && char.IsLetter(key[0]) && key.Trim() == key);
                 // Only the listed keys are accepted, and each may appear at most once. An unknown
                 // or repeated key fails the whole file.
-                Require(mandatory.Contains(key));
+                Require(allowedKeys.Contains(key));
                 foreach (char ch in key)
                 {
                     Require((ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch == '_');
