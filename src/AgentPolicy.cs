@@ -130,8 +130,7 @@ namespace MiraRix
                 "InstallFlags",
                 "translation"
             }, StringComparer.Ordinal);
-            string[] lines = text.Split('\n');
-            foreach (string rawLine in lines)
+            foreach (string rawLine in text.Split('\n'))
             {
                 string line = rawLine.EndsWith("\r", StringComparison.Ordinal) ? rawLine.Substring(0, rawLine.Length - 1) : rawLine;
                 if (line.Length == 0)

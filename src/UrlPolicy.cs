@@ -140,8 +140,7 @@ namespace MiraRix
             {
                 Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 // An empty query yields one empty part, which fails the check on '=' below.
-                string[] parts = uri.Query.TrimStart('?').Split('&');
-                foreach (string part in parts)
+                foreach (string part in uri.Query.TrimStart('?').Split('&'))
                 {
                     int equals = part.IndexOf('=');
                     if (equals <= 0)
