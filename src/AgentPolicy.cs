@@ -104,7 +104,7 @@ namespace MiraRix
             int end = bytes.Length;
             for (int i = 0; i < Trailer.Length; i++)
             {
-                Require(bytes[end - 16 + i] == Trailer[i]);
+                Require(bytes[end - Trailer.Length + i] == Trailer[i]);
             }
             int lengthAt = end - 20;
             // The payload length is big-endian, unlike the little-endian header fields. It sits in
